@@ -39,6 +39,13 @@ namespace EvteTo.Hub.SfdAgent.Logging
                     levelSwitch: null,
                     hooks: null,
                     flushToDiskInterval: null);
+            })
+            .WriteTo.Map(Logger.LogNameScopePropertyName, (string logName, LoggerSinkConfiguration x) =>
+            {
+                if (logName != null)
+                {
+                    x.File(new CompactJsonFormatter(), Path.Combine(logFolderPath ?? ".", logName), shared: true);
+                }
             });
 
             if (consoleLogging)
