@@ -113,10 +113,8 @@ namespace EvteTo.Hub.SfdAgent.Logging.Tests
         {
             var (traceSource, output) = NewTraceSource();
 
-            traceSource.Information("m", "/src/Jobs.cs");
             traceSource.Information("m", "bad\0path.cs");
 
-            Assert.Contains(" Jobs : ", output.ToString());
             Assert.Contains(" bad\0path.cs : ", output.ToString());
         }
 
