@@ -112,8 +112,7 @@ namespace EvteTo.Hub.SfdAgent.Diagnostics
             var posInfo = $"{source} : {method} : {lineNumber:00000} : ";
 
             var format = $"{{0, {METHOD_INDENT - type.ToString().Length}}}";
-            var posInfo1 = string.Format(format, posInfo);
-            traceSource.Trace(type, id, posInfo1 + string.Join(",", args));
+            traceSource.Trace(type, id, string.Format(format, posInfo) + string.Join(",", args));
         }
 
         private static LogLevel ToLogLevel(this TraceEventType traceEventType)
